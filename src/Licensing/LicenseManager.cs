@@ -354,7 +354,7 @@ public sealed class LicenseManager
             try { LeaseGranted(await client.AcquireLeaseAsync(token, kick)); }
             catch (LicenseException ex)
             {
-                // A seat conflict is shown through Lease.Holder, not as an error message.
+                // A seat conflict is shown through Lease.Block, not as an error message.
                 if (ex.Kind != LicenseErrorKind.ConcurrentLimit) ErrorMessage = ex.Message;
                 await LeaseFailedAsync(ex);
             }
@@ -381,12 +381,12 @@ public sealed class LicenseManager
         switch (ex.Kind)
         {
             case LicenseErrorKind.ConcurrentLimit:
-                lock (_gate) { _holdsSlot = false; Lease = new LeaseStatus(LeaseStatusKind.Conflict, Holder: ex.Block); }
+                lock (_gate) { _holdsSlot = false; Lease = new LeaseStatus(LeaseStatusKind.Conflict, Block: ex.Block); }
                 break;
             case LicenseErrorKind.LeaseLost:
                 // Lost differs from Conflict in that the next sync reclaims with a heartbeat
                 // rather than a fresh acquire.
-                lock (_gate) { _holdsSlot = false; Lease = new LeaseStatus(LeaseStatusKind.Lost, Holder: ex.Block); }
+                lock (_gate) { _holdsSlot = false; Lease = new LeaseStatus(LeaseStatusKind.Lost, Block: ex.Block); }
                 break;
             // The server has made a decision about the token — settle with it
             // instead of inventing one here. A lease must never be the reason

@@ -6,4 +6,4 @@ namespace Torvono.Models;
 /// Serialized in camel case like the connection enums; renaming a member changes saved log entries.
 /// </summary>
 [JsonConverter(typeof(CamelEnumConverter<LogLevel>))]
-public enum LogLevel { Info, Error }
+public enum LogLevel { Info, Error, Warning }

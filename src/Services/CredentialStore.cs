@@ -12,4 +12,10 @@ public interface ICredentialStore
     string? Get(Guid hostId, CredentialKind kind);
     bool Exists(Guid hostId, CredentialKind kind);
     void Delete(Guid hostId, CredentialKind kind);
+
+    /// <summary>Both kinds go, for a host that is being removed.</summary>
+    void DeleteAll(Guid hostId)
+    {
+        foreach (var kind in Enum.GetValues<CredentialKind>()) Delete(hostId, kind);
+    }
 }

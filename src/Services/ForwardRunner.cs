@@ -177,6 +177,29 @@ public sealed class ForwardRunner
         }
     }
 
+    /// <summary>
+    /// Cancels a start that is still waiting on the host-key check, or ends the running ssh with
+    /// its process tree; OnExited then reports the forward as Stopped.
+    /// </summary>
+    public void Stop()
+    {
+        Process? p;
+        lock (_gate)
+        {
+            _cancelled = true;
+            p = _process;
+            if (p is null)
+            {
+                // Nothing was launched yet, so no exit will come to report the stop.
+                if (State == ForwardState.Starting) Set(ForwardState.Stopped);
+                return;
+            }
+            _stopping = true;
+        }
+        try { p.Kill(entireProcessTree: true); }
+        catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { }
+    }
+
     private string Describe() => Rule.Summary + " via " + Host.DisplayName;
 
     private void Remember(string line)

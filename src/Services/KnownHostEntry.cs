@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 
 namespace Torvono.Services;
 
-public sealed record KnownHostEntry(string Line, string HostField, string KeyType, string Blob)
+public sealed record KnownHostEntry(string Line, string Host, string KeyType, string Blob)
 {
     public string Fingerprint
     {
