@@ -73,7 +73,7 @@ public partial class LicenseWindow
                 Row("Renew by", Day(c.RefreshByDate));
             }
         }
-        else if (state.Kind == LicenseStateKind.Unlicensed)
+        else if (state.Kind == LicenseStateKind.Disabled)
         {
             Message.Text = "This build does not require a license.";
         }

@@ -17,19 +17,19 @@ public partial class PasswordPromptWindow
     /// </summary>
     private readonly bool _secret;
 
-    public PasswordPromptWindow(string heading, string detail, string hint, bool secret,
-        string? rememberLabel, string okText = "Connect", string placeholder = "Password")
+    public PasswordPromptWindow(string heading, string detail, string hint, bool password,
+        string? rememberLabel = null, string okText = "Connect", string placeholder = "Password")
     {
         InitializeComponent();
-        _secret = secret;
+        _secret = password;
         Heading.Text = heading;
         Detail.Text = detail;
         Hint.Text = hint;
         OkButton.Content = okText;
         SecretBox.PlaceholderText = placeholder;
         PlainBox.PlaceholderText = placeholder;
-        SecretBox.Visibility = secret ? Visibility.Visible : Visibility.Collapsed;
-        PlainBox.Visibility = secret ? Visibility.Collapsed : Visibility.Visible;
+        SecretBox.Visibility = password ? Visibility.Visible : Visibility.Collapsed;
+        PlainBox.Visibility = password ? Visibility.Collapsed : Visibility.Visible;
 
         if (rememberLabel != null)
         {
@@ -41,7 +41,7 @@ public partial class PasswordPromptWindow
         // shown.
         Loaded += (_, _) =>
         {
-            if (secret) SecretBox.Focus();
+            if (password) SecretBox.Focus();
             else PlainBox.Focus();
         };
     }

@@ -245,7 +245,7 @@ public partial class HostsView : UserControl
         // Export of the shown hosts is offered only when the filter hides some hosts but not all;
         // otherwise it would repeat "Export all" or export nothing.
         ShowMenu(TransferButton,
-            ("Import from file (.json, .rdp)…", ImportHosts),
+            ("Import from file (.json, .rdp)…", (Action)ImportHosts),
             ("-", null),
             ("Export all hosts…", total == 0 ? null : (Action)(() => ExportHosts(_repo.Hosts.ToList()))),
             (shown.Count == total ? "Export shown hosts…" : $"Export {shown.Count} shown hosts…",

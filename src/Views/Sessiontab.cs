@@ -24,14 +24,14 @@ public sealed class SessionTab : INotifyPropertyChanged
     private Brush _glyphBrush = Palette.Secondary;
     private string _toolTip = "";
 
-    public SessionTab(string title, UIElement page, bool isHome, Action? close)
+    public SessionTab(string title, UIElement page, bool pinned = false, Action? onClose = null)
     {
         _title = title;
         Page = page;
-        IsHome = isHome;
+        IsHome = pinned;
         // A null close action means the tab cannot be closed; the command then does nothing.
-        CanClose = close != null;
-        CloseCommand = new RelayCommand(close ?? (() => { }));
+        CanClose = onClose != null;
+        CloseCommand = new RelayCommand(onClose ?? (() => { }));
         _toolTip = title;
     }
 

@@ -16,7 +16,7 @@ public interface ITerminalTargets
     /// <summary>
     /// Each entry pairs a string with its view; Activate expects a view taken from this list.
     /// </summary>
-    IReadOnlyList<(string, TerminalView)> Terminals { get; }
+    IReadOnlyList<(string Name, TerminalView View)> Terminals { get; }
     void Activate(TerminalView view);
 }
 

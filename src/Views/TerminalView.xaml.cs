@@ -22,6 +22,7 @@ using Torvono.Models;
 using Torvono.Services;
 using Torvono.Services.Askpass;
 using WpfControls = System.Windows.Controls;
+using Validation = Torvono.Services.Validation;
 
 namespace Torvono.Views;
 
