@@ -24,6 +24,44 @@ public partial class LicenseGateView : UserControl
         Refresh();
     }
 
+    /// <summary>
+    /// Brings the whole gate in line with the licence: the wording, which panels show, the busy bar,
+    /// the last error and the Activate button.
+    /// </summary>
+    private void Refresh()
+    {
+        var state = _license.State;
+        var lease = _license.Lease;
+        // The token is asked first: a seat only matters once the token itself allows use.
+        var tokenOut = !state.CanUse;
+        var seatOut = !tokenOut && !lease.AllowsUse;
+        (TitleText.Text, SubtitleText.Text) = tokenOut ? ActivationText(state) : LeaseText(lease);
+
+        ActivationPanel.Visibility = Show(tokenOut);
+        // A trial is offered only until it has been used up, and the buy button only when the
+        // licence has a place to buy.
+        TrialButton.Visibility = Show(_license.TrialEndedOn == null);
+        BuyButton.Visibility = Show(_license.BuyUrl != null);
+        TrialPanel.Visibility = Show(tokenOut && (_license.TrialEndedOn == null || _license.BuyUrl != null));
+        // A licence that needs the server again can be retried from here.
+        RetryPanel.Visibility = Show(tokenOut && state.Kind == LicenseStateKind.NeedsOnline);
+        LeasePanel.Visibility = Show(seatOut);
+        SessionsList.ItemsSource = (lease.Block?.Sessions ?? [])
+            .Select(s => new SessionRow(s.DeviceId, s.Name, s.Since is { } since ? "Open since " + When(since) : ""))
+            .ToList();
+
+        Busy.Visibility = Show(_license.Busy);
+        ErrorText.Text = _license.ErrorMessage ?? "";
+        // The same rule as KeyBox_TextChanged, since Busy may have changed with no typing.
+        ActivateButton.IsEnabled = KeyBox.Text.Trim().Length > 0 && !_license.Busy;
+    }
+
+    private static Visibility Show(bool visible) => visible ? Visibility.Visible : Visibility.Collapsed;
+
+    /// <summary>As Day, with the time of day, for when another PC took the seat.</summary>
+    private static string When(DateTime d) => d.ToLocalTime().ToString("d MMM yyyy, HH:mm",
+        System.Globalization.CultureInfo.InvariantCulture);
+
     /// <summary>The title and detail to show for a lease that keeps this PC out.</summary>
     private static (string Title, string Detail) LeaseText(LeaseStatus lease) => lease.Kind switch
         {
