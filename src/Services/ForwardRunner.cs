@@ -78,6 +78,8 @@ public sealed class ForwardRunner
                 (level, text) => _log(level, Host.DisplayName, text));
             if (hostKeyProblem is not null)
             {
+                // A forward stopped during the check stays Stopped, whatever the check found.
+                lock (_gate) if (_cancelled) return;
                 Set(ForwardState.Failed, hostKeyProblem);
                 _log(LogLevel.Error, Host.DisplayName, "Forward failed (" + Describe() + "): " + hostKeyProblem);
                 return;
