@@ -139,11 +139,13 @@ public partial class HostEditorPanel : UserControl
         var hostname = HostnameBox.Text.Trim();
         var username = UsernameBox.Text.Trim();
         var secret = SecretBox.Password;
+        // A port that is not a number is reported like one out of range.
+        var port = int.TryParse(PortBox.Text.Trim(), out var number) ? number : 0;
         // An RDP host may leave the username empty, as Import allows; connecting asks for one
-        // first. A port that is not a number is reported like one out of range.
+        // first.
         var error = Validation.Hostname(hostname)
             ?? (protocol == HostProtocol.Rdp && username.Length == 0 ? null : Validation.Username(username))
-            ?? Validation.Port(int.TryParse(PortBox.Text.Trim(), out var port) ? port : 0)
+            ?? Validation.Port(port)
             ?? (secret.Length > WindowsCredentialStore.MaxSecretChars
                 ? $"Windows Credential Manager holds at most {WindowsCredentialStore.MaxSecretChars} characters."
                 : null);
