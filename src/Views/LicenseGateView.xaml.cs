@@ -25,7 +25,7 @@ public partial class LicenseGateView : UserControl
     }
 
     /// <summary>
-    /// Brings the whole gate in line with the licence: the wording, which panels show, the busy bar,
+    /// Brings the whole gate in line with the license: the wording, which panels show, the busy bar,
     /// the last error and the Activate button.
     /// </summary>
     private void Refresh()
@@ -39,11 +39,11 @@ public partial class LicenseGateView : UserControl
 
         ActivationPanel.Visibility = Show(tokenOut);
         // A trial is offered only until it has been used up, and the buy button only when the
-        // licence has a place to buy.
+        // license has a place to buy.
         TrialButton.Visibility = Show(_license.TrialEndedOn == null);
         BuyButton.Visibility = Show(_license.BuyUrl != null);
         TrialPanel.Visibility = Show(tokenOut && (_license.TrialEndedOn == null || _license.BuyUrl != null));
-        // A licence that needs the server again can be retried from here.
+        // A license that needs the server again can be retried from here.
         RetryPanel.Visibility = Show(tokenOut && state.Kind == LicenseStateKind.NeedsOnline);
         LeasePanel.Visibility = Show(seatOut);
         SessionsList.ItemsSource = (lease.Block?.Sessions ?? [])
