@@ -178,8 +178,10 @@ public sealed class LicenseManager
         var trimmed = key.Trim();
         if (trimmed.Length == 0) return;
         // The seat is taken straight after activation rather than waiting for the lease loop's
-        // next pass.
-        await RunAsync(async () => { Accept(await _client.ActivateAsync(trimmed, DeviceId, DeviceName)); await SyncLeaseAsync(); });
+        // next pass, outside RunAsync: a seat refused for a revoked licence refreshes, and the
+        // refresh waits for the same gate.
+        await RunAsync(async () => Accept(await _client.ActivateAsync(trimmed, DeviceId, DeviceName)));
+        await SyncLeaseAsync();
     }
 
     /// <summary>Starts a free trial on this device; the token reads <c>tr: true</c> from then on.</summary>
@@ -191,7 +193,6 @@ public sealed class LicenseManager
             try
             {
                 Accept(await _client.StartTrialAsync(DeviceId, DeviceName));
-                await SyncLeaseAsync();
             }
             catch (LicenseException ex) when (ex.Kind == LicenseErrorKind.TrialUsed)
             {
@@ -200,6 +201,8 @@ public sealed class LicenseManager
                 RecordTrialEnded(ex.Date ?? _clock());
             }
         });
+        // Outside RunAsync, as in ActivateAsync.
+        await SyncLeaseAsync();
     }
 
     /// <summary>
@@ -349,6 +352,7 @@ public sealed class LicenseManager
     public async Task TakeOverAsync(string? kick)
     {
         if (_client is not { } client || Token is not { } token) return;
+        LicenseException? failed = null;
         await RunAsync(async () =>
         {
             try { LeaseGranted(await client.AcquireLeaseAsync(token, kick)); }
@@ -356,9 +360,11 @@ public sealed class LicenseManager
             {
                 // A seat conflict is shown through Lease.Block, not as an error message.
                 if (ex.Kind != LicenseErrorKind.ConcurrentLimit) ErrorMessage = ex.Message;
-                await LeaseFailedAsync(ex);
+                failed = ex;
             }
         });
+        // Settled outside RunAsync, as in ActivateAsync.
+        if (failed is not null) await LeaseFailedAsync(failed);
     }
 
     private void LeaseGranted(LeaseInfo info)
