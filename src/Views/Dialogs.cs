@@ -1,5 +1,4 @@
 using Wpf.Ui.Controls;
-using Wpf.Ui.Extensions;
 
 namespace Torvono.Views;
 
