@@ -357,11 +357,8 @@ public sealed class SnippetsView : UserControl
             Appearance = Wpf.Ui.Controls.ControlAppearance.Transparent,
             Padding = new Thickness(8, 4, 8, 4)
         };
-        // Computed once when the row is built, so the button's enabled state can go stale. The
-        // click handler queries the sessions again and falls back to a disabled placeholder item.
-        var running = ConnectedShells();
-        run.IsEnabled = running.Count > 0;
-        run.ToolTip = running.Count == 0 ? "No connected session" : null;
+        // The click handler lists the sessions connected at that moment and falls back to a
+        // disabled placeholder item, so the button is always enabled.
         run.Click += (_, _) =>
         {
             var menu = new ContextMenu { PlacementTarget = run, Placement = PlacementMode.Bottom };
