@@ -11,6 +11,7 @@ public sealed class HostKeyTests : IDisposable
     private const string Blob = "AAAAC3NzaC1lZDI1NTE5AAAAIL4aePmbGz28FQ6TmjaVI5WAV2eR3UfBcqxUVzmZ1tX5";
     private const string Fingerprint = "SHA256:6oBEgl+swAt0EJX5eB7MryPeXV07EtK+YKGI17bb1pY";
     private const string OldBlob = "AAAAC3NzaC1lZDI1NTE5AAAAIOld";
+    private const string RsaBlob = "AAAAB3NzaC1yc2EAAAADAQAB";
 
     private readonly TempDir _dir = new();
     private readonly List<string> _log = [];
@@ -19,7 +20,9 @@ public sealed class HostKeyTests : IDisposable
     {
         KnownHosts.PathOverride = _dir.File("known_hosts");
         HostKeyTrust.ScanOverride = h => Task.FromResult<(List<KnownHostEntry>, string?)>(
-            ([new KnownHostEntry("", HostKeyTrust.HostField(h), "ssh-ed25519", Blob)], null));
+            ([new KnownHostEntry("", HostKeyTrust.HostField(h), "ssh-rsa", RsaBlob),
+              new KnownHostEntry("", HostKeyTrust.HostField(h), "ssh-ed25519", Blob),
+              new KnownHostEntry("", HostKeyTrust.HostField(h), "ecdsa-sha2-nistp256", "AAAAE2VjZHNh")], null));
     }
 
     public void Dispose()
@@ -45,7 +48,7 @@ public sealed class HostKeyTests : IDisposable
         Assert.Null(await Ensure(host, answerNew: false, answerChanged: false, asked));
 
         Assert.StartsWith("Web.Example:2222\n", Assert.Single(asked));
-        Assert.Contains("ssh-ed25519  " + Fingerprint, asked[0]);
+        Assert.EndsWith("\n\nssh-ed25519  " + Fingerprint, asked[0]);
         Assert.Equal($"[web.example]:2222 ssh-ed25519 {Blob}\n", File.ReadAllText(KnownHosts.FilePath));
         Assert.StartsWith("Info: Trusted the host key", Assert.Single(_log));
     }
@@ -53,7 +56,8 @@ public sealed class HostKeyTests : IDisposable
     [Fact]
     public async Task A_changed_key_is_refused_and_then_replaced()
     {
-        var before = $"# kept\nweb.example,10.0.0.5 ssh-ed25519 {OldBlob}\nother.example ssh-ed25519 {OldBlob}\n";
+        // Only the Ed25519 key, the one ssh negotiates, has changed.
+        var before = $"# kept\nweb.example,10.0.0.5 ssh-ed25519 {OldBlob}\nweb.example ssh-rsa {RsaBlob}\nother.example ssh-ed25519 {OldBlob}\n";
         File.WriteAllText(KnownHosts.FilePath, before);
         var host = new Host { Hostname = "web.example" };
         var asked = new List<string>();
@@ -64,6 +68,7 @@ public sealed class HostKeyTests : IDisposable
 
         Assert.Equal(2, asked.Count);
         Assert.Contains("Trusted before:\nssh-ed25519  SHA256:", asked[0]);
+        Assert.EndsWith("Presented now:\nssh-ed25519  " + Fingerprint, asked[0]);
         Assert.Equal($"# kept\nother.example ssh-ed25519 {OldBlob}\nweb.example ssh-ed25519 {Blob}\n", File.ReadAllText(KnownHosts.FilePath));
         Assert.StartsWith("Warning: Replaced the host key", _log[^1]);
     }
