@@ -217,6 +217,8 @@ public sealed class ForwardRunner
 
     private void OnExited(Process p)
     {
+        // Exited can come before the reader has delivered ssh's last stderr lines; this waits for them.
+        p.WaitForExit();
         int code;
         // ExitCode can throw if the process information is no longer available. In that case -1
         // treats the exit as a failure.
