@@ -15,6 +15,7 @@ public sealed class PtyProcess : IDisposable
 {
     private const uint EXTENDED_STARTUPINFO_PRESENT = 0x00080000;
     private const uint CREATE_UNICODE_ENVIRONMENT = 0x00000400;
+    private const int STARTF_USESTDHANDLES = 0x00000100;
     private static readonly IntPtr PROC_THREAD_ATTRIBUTE_PSEUDOCONSOLE = 0x00020016;
     private const uint INFINITE = 0xFFFFFFFF;
 
@@ -155,6 +156,8 @@ public sealed class PtyProcess : IDisposable
 
             var startup = new STARTUPINFOEX { lpAttributeList = attributes };
             startup.StartupInfo.cb = Marshal.SizeOf<STARTUPINFOEX>();
+            // Null standard handles, so the child writes to the pseudo-console and not to ours.
+            startup.StartupInfo.dwFlags = STARTF_USESTDHANDLES;
             if (environment is not null) block = Marshal.StringToHGlobalUni(EnvironmentBlock(environment));
             // The command line goes in a StringBuilder because CreateProcessW may write to it.
             if (!CreateProcess(null, new StringBuilder(commandLine), IntPtr.Zero, IntPtr.Zero, false,
