@@ -351,6 +351,15 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
             {
                 Remember(bytes);
                 QueueOutput(bytes);
+                // sftp runs its ssh with PermitLocalCommand=no, so the ready marker never comes;
+                // sftp's own "Connected to" line or first prompt tells instead.
+                if (isSftp && State == SessionState.Connecting && SftpConnected())
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        if (State != SessionState.Connecting) return;
+                        Log?.Invoke(LogLevel.Info, _host.DisplayName, $"Connected to {_host.Hostname}:{_host.Port}");
+                        OnConnected();
+                    }));
             };
             // The exited handler captures this pty so that OnExited can drop exits from a process
             // that a reconnect has already replaced.
@@ -395,6 +404,15 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
             // Only the last 4000 characters are kept. After 4500 characters have been appended,
             // the first 500 are removed.
             if (_outputTail.Length > 4000) _outputTail.Remove(0, _outputTail.Length - 4000);
+        }
+    }
+
+    private bool SftpConnected()
+    {
+        lock (_outputTail)
+        {
+            var tail = _outputTail.ToString();
+            return tail.Contains("Connected to ", StringComparison.Ordinal) || tail.Contains("sftp>", StringComparison.Ordinal);
         }
     }
 
