@@ -437,6 +437,9 @@ public partial class HostsView : UserControl
     void OnEditorSaved(Host host, bool connect, bool wasNew)
     {
         var stored = host;
+        // The editor doesn't show what a connection records, and one may have since it opened.
+        if (!wasNew && _repo.FindHost(host.Id) is { } current)
+            (stored.LastConnectedAt, stored.OsID, stored.OsVersion) = (current.LastConnectedAt, current.OsID, current.OsVersion);
         if (wasNew) _repo.Add(stored); else _repo.Update(stored);
         UpdateFilterButtons();
         // The host is looked up again by Id after Add or Update, and that stored instance is the
