@@ -333,7 +333,6 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
                     // switch to Connected, so it must not be passed to the responder as a password
                     // prompt. It is answered with an empty string.
                     if (prompt != "@@torvono-ready") return responder.AnswerAsync(prompt);
-                    Log?.Invoke(LogLevel.Info, _host.DisplayName, $"Connected to {_host.Hostname}:{_host.Port}");
                     // Askpass callbacks arrive off the UI thread, so the state change is
                     // marshalled to the dispatcher. OnConnected ignores the call unless the state
                     // is still Connecting.
@@ -354,12 +353,7 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
                 // sftp runs its ssh with PermitLocalCommand=no, so the ready marker never comes;
                 // sftp's own "Connected to" line or first prompt tells instead.
                 if (isSftp && State == SessionState.Connecting && SftpConnected())
-                    Dispatcher.BeginInvoke(new Action(() =>
-                    {
-                        if (State != SessionState.Connecting) return;
-                        Log?.Invoke(LogLevel.Info, _host.DisplayName, $"Connected to {_host.Hostname}:{_host.Port}");
-                        OnConnected();
-                    }));
+                    Dispatcher.BeginInvoke(new Action(OnConnected));
             };
             // The exited handler captures this pty so that OnExited can drop exits from a process
             // that a reconnect has already replaced.
@@ -419,6 +413,7 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
     private void OnConnected()
     {
         if (_disposed || State != SessionState.Connecting) return;
+        Log?.Invoke(LogLevel.Info, _host.DisplayName, $"Connected to {_host.Hostname}:{_host.Port}");
         SetState(SessionState.Connected);
         ConnectedToHost?.Invoke();
         // SFTP sessions have no shell to read server details from.
