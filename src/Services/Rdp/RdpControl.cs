@@ -103,7 +103,7 @@ public static class RdpControl
         264 => "The connection timed out.",
         516 => "Could not connect to the server. Check the address, the port and that Remote Desktop is on.",
         772 => "The connection was lost. The network may be down.",
-        1030 => "The username or password was not accepted.",
+        2055 => "The username or password was not accepted.",
         2056 => "The session was ended because the server's license is not valid.",
         2822 or 2823 => "The account is locked, disabled or not allowed to sign in with Remote Desktop.",
         _ => $"Disconnected (code {reason})."
