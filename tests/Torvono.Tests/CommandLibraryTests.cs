@@ -56,4 +56,13 @@ public sealed class CommandLibraryTests
         Assert.False(CommandLibrary.Entries("linux", null, "df -h").Single().NeedsEditing);
         Assert.Contains(CommandLibrary.Entries(null, null, null), e => e.Changes);
     }
+
+    [Fact]
+    public void A_command_to_edit_stays_on_the_line_whole()
+    {
+        Assert.Equal("ls\rpwd\r", SnippetRunner.TextFor("ls\r\npwd", false));
+        Assert.Equal("kill <pid>", SnippetRunner.TextFor("kill <pid>", true));
+        // Lines sent with Return between them would run at once, so they go as one bracketed paste.
+        Assert.Equal("\u001b[200~cd <dir>\rls\u001b[201~", SnippetRunner.TextFor("cd <dir>\nls", true));
+    }
 }
