@@ -74,10 +74,9 @@ public partial class HostsView : UserControl
     bool Matches(object o)
     {
         if (o is not Host host) return false;
-        // The group must match exactly; the search text below is the only case-insensitive
-        // comparison.
-        if (_groupFilter.Length > 0 && host.Group != _groupFilter) return false;
-        if (_tagFilter.Length > 0 && !host.Tags.Contains(_tagFilter)) return false;
+        // A group or tag matches in any case, as the menus list each name once whatever its case.
+        if (_groupFilter.Length > 0 && !host.Group.Trim().Equals(_groupFilter, StringComparison.OrdinalIgnoreCase)) return false;
+        if (_tagFilter.Length > 0 && !host.Tags.Contains(_tagFilter, StringComparer.OrdinalIgnoreCase)) return false;
         var q = Query;
         // An empty query matches every host that passes the group and tag filters. Otherwise a
         // case-insensitive substring in label, hostname, username, group or any tag is enough, so
@@ -100,9 +99,11 @@ public partial class HostsView : UserControl
     void UpdateFilterButtons()
     {
         // A filter naming a group or tag that no longer exists would hide every host with no menu
-        // entry to undo it, so it falls back to showing all.
-        if (_groupFilter.Length > 0 && !_repo.Groups.Contains(_groupFilter)) _groupFilter = "";
-        if (_tagFilter.Length > 0 && !AllTags.Contains(_tagFilter)) _tagFilter = "";
+        // entry to undo it, so it falls back to showing all, and the list is filtered again.
+        var filters = (_groupFilter, _tagFilter);
+        if (_groupFilter.Length > 0 && !_repo.Groups.Contains(_groupFilter, StringComparer.OrdinalIgnoreCase)) _groupFilter = "";
+        if (_tagFilter.Length > 0 && !AllTags.Contains(_tagFilter, StringComparer.OrdinalIgnoreCase)) _tagFilter = "";
+        if (filters != (_groupFilter, _tagFilter)) _view.Refresh();
         GroupButton.Content = _groupFilter.Length == 0 ? "Group" : _groupFilter;
         TagButton.Content = _tagFilter.Length == 0 ? "Tags" : _tagFilter;
     }
