@@ -155,7 +155,7 @@ public static class HostTransfer
             Username = new[] { username, fields.GetValueOrDefault("username") }.FirstOrDefault(s => !string.IsNullOrEmpty(s)) ?? "",
             Os = HostOS.Windows,
             Protocol = HostProtocol.Rdp,
-            Label = label.StartsWith(full) ? "" : label,
+            Label = label == full ? "" : label,
         };
         var warnings = new List<string>();
         if (fields.GetValueOrDefault("gatewayhostname") is { Length: > 0 } gw)
