@@ -106,6 +106,8 @@ public partial class RdpView : UserControl, IDisposable
         }
         catch (Exception ex)
         {
+            // Reconnect starts the control again.
+            _started = false;
             Wfh.Child = null;
             _ax?.Dispose();
             _ax = null;
@@ -337,7 +339,8 @@ public partial class RdpView : UserControl, IDisposable
 
         try
         {
-            Connect();
+            // A control that could not start is created again; a started one only connects.
+            if (_ocx is null) Start(); else Connect();
         }
         catch (Exception ex)
         {
