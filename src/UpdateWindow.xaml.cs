@@ -20,8 +20,11 @@ public partial class UpdateWindow
         _updates = updates;
         _downloadPageUrl = config.LicenseUrl.TrimEnd('/') + "/download/latest?platform=windows";
         
-        // Changed may be raised off the UI thread, so Fill is queued on the dispatcher.
-        updates.Changed += () => Dispatcher.BeginInvoke(Fill);
+        // Changed may be raised off the UI thread, so Fill is queued on the dispatcher. The
+        // service outlives the window, so the handler goes when the window closes.
+        Action changed = () => Dispatcher.BeginInvoke(Fill);
+        updates.Changed += changed;
+        Closed += (_, _) => updates.Changed -= changed;
         
         Fill();
         
