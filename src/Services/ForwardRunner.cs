@@ -91,7 +91,19 @@ public sealed class ForwardRunner
                 if (_cancelled) return;
                 Launch();
             }
-        });
+        }).ContinueWith(t =>
+        {
+            // A throw before ssh runs (writing known_hosts, the askpass registration) fails the
+            // forward, so it does not stay Starting; a forward stopped meanwhile stays Stopped.
+            var reason = t.Exception!.GetBaseException().Message;
+            lock (_gate)
+            {
+                if (_cancelled) return;
+                Release();
+            }
+            Set(ForwardState.Failed, reason);
+            _log(LogLevel.Error, Host.DisplayName, "Forward failed (" + Describe() + "): " + reason);
+        }, TaskContinuationOptions.OnlyOnFaulted);
     }
 
     /// <summary>

@@ -90,7 +90,8 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
         var folder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Torvono", "WebView2");
         // Every tab shares one environment task, and so one user data folder. The task is created
-        // on first use and kept for the life of the process.
+        // on first use and kept for the life of the process, unless it failed: the next tab tries again.
+        if (s_environment is { IsFaulted: true } or { IsCanceled: true }) s_environment = null;
         return s_environment ??= CoreWebView2Environment.CreateAsync(
             null, folder, null);
     }
@@ -302,8 +303,15 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
         }
 
         SetState(SessionState.VerifyingHostKey);
-        var hostKeyProblem = await HostKeyTrust.EnsureAsync(
-            _host, ConfirmNewKey, ConfirmChangedKey, (level, text) => Log?.Invoke(level, _host.DisplayName, text));
+        string? hostKeyProblem;
+        // A known_hosts file that cannot be written fails the session instead of leaving it
+        // verifying.
+        try
+        {
+            hostKeyProblem = await HostKeyTrust.EnsureAsync(
+                _host, ConfirmNewKey, ConfirmChangedKey, (level, text) => Log?.Invoke(level, _host.DisplayName, text));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { hostKeyProblem = ex.Message; }
         // The host-key dialog can stay open for a while, and the tab may have been closed during
         // that time.
         if (_disposed) return;
@@ -442,8 +450,13 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
 
     private async Task ResolveChangedKeyAsync(string message)
     {
-        var confirmed = await HostKeyTrust.ResolveChangedAsync(
-            _host, ConfirmChangedKey, (level, text) => Log?.Invoke(level, _host.DisplayName, text));
+        bool confirmed;
+        try
+        {
+            confirmed = await HostKeyTrust.ResolveChangedAsync(
+                _host, ConfirmChangedKey, (level, text) => Log?.Invoke(level, _host.DisplayName, text));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { (confirmed, message) = (false, ex.Message); }
         if (_disposed) return;
         if (confirmed) { await StartSessionAsync(); return; }
         Log?.Invoke(LogLevel.Error, _host.DisplayName, $"{_host.DisplayName}: {message}");

@@ -48,4 +48,25 @@ public sealed class ForwardRunnerTests : IDisposable
         Assert.Equal(ForwardState.Stopped, forwards.Runner(rule.Id)!.State);
         Assert.Empty(log);
     }
+
+    [Fact]
+    public async Task A_host_key_that_cannot_be_saved_fails_the_forward()
+    {
+        // A folder where the file should be makes the write of the trusted key throw.
+        KnownHosts.PathOverride = Directory.CreateDirectory(_dir.File("known_hosts")).FullName;
+        HostKeyTrust.ScanOverride = _ => Task.FromResult<(List<KnownHostEntry>, string?)>(
+            ([new KnownHostEntry("", "db.example", "ssh-ed25519", "AAAAC3NzaC1lZDI1NTE5AAAAIL4aePmbGz28FQ6TmjaVI5WAV2eR3UfBcqxUVzmZ1tX5")], null));
+        var forwards = new ForwardManager(new MemoryCredentialStore(), _ => Task.FromResult(new PromptReply("", false)),
+            () => "Torvono.exe", (_, _, _) => { }, (_, _, _) => Task.FromResult(true));
+        var host = new Host { Hostname = "db.example", Username = "ann" };
+        var rule = new ForwardRule { HostId = host.Id };
+        var failed = new TaskCompletionSource();
+        forwards.Changed += () => { if (forwards.Runner(rule.Id)?.State == ForwardState.Failed) failed.TrySetResult(); };
+
+        forwards.Start(rule, host);
+
+        await failed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(forwards.IsActive(rule.Id));
+        Assert.Contains("known_hosts", forwards.Runner(rule.Id)!.Message);
+    }
 }
