@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using Torvono.Models;
-using Torvono.Services;
 using Torvono.Services.Askpass;
 
 namespace Torvono.Services;
@@ -119,14 +118,14 @@ public sealed class ServerInfo
                 case "dns": info.Dns = value; break;
                 case "if":
                 {
-                    var f = value.Split(' ', 2, System.StringSplitOptions.RemoveEmptyEntries);
+                    var f = value.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
                     if (f.Length == 2) info.Interfaces.Add(new ServerInterface(f[0], f[1]));
                     break;
                 }
                 case "conn":
                 {
                     // "caller-ip caller-port server-ip server-port"
-                    var f = value.Split(' ', System.StringSplitOptions.RemoveEmptyEntries);
+                    var f = value.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                     // Fields 0 and 2 are the caller and server addresses; three fields suffice
                     // because the server port is not used.
                     if (f.Length >= 3) { info.YourAddress = f[0]; info.ServerAddress = f[2]; }
@@ -137,7 +136,7 @@ public sealed class ServerInfo
 
         // A total of zero or less, or a missing used value, leaves Memory or Swap null, so a host
         // without swap shows none rather than 0 of 0.
-        if (memTotal is > 0 && memUsed is { } mt) info.Memory = new UsageStat(mt, memTotal.Value);
+        if (memTotal is > 0 && memUsed is { } mu) info.Memory = new UsageStat(mu, memTotal.Value);
         if (swapTotal is > 0 && swapUsed is { } su) info.Swap = new UsageStat(su, swapTotal.Value);
         return info;
     }
@@ -155,9 +154,9 @@ public static class ServerInfoScript
     /// host, so no quoting reaches the remote shell. Windows: the script as a
     /// PowerShell encoded command.
     /// </summary>
-    public static string RemoteCommand(Torvono.Models.HostOS os) => os == Torvono.Models.HostOS.Windows
-        ? "powershell -NoProfile -NonInteractive -EncodedCommand " + System.Convert.ToBase64String(System.Text.Encoding.Unicode.GetBytes(Windows))
-        : "echo " + System.Convert.ToBase64String(new UTF8Encoding(false).GetBytes(Unix.Replace("\r\n", "\n"))) + " | base64 -d | sh";
+    public static string RemoteCommand(HostOS os) => os == HostOS.Windows
+        ? "powershell -NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(Windows))
+        : "echo " + Convert.ToBase64String(new UTF8Encoding(false).GetBytes(Unix.Replace("\r\n", "\n"))) + " | base64 -d | sh";
 
     /// <summary>
     /// Runs under plain sh, so it keeps to POSIX constructs and falls back from Linux tools (free,
@@ -250,8 +249,8 @@ public static class ServerInfoReader
     /// Reads the server details. A null <paramref name="timeout"/> means 25 seconds.
     /// </summary>
     public static async Task<ServerInfoResult> ReadAsync(Host host,
-        Torvono.Services.ICredentialStore credentials, System.Func<string, string?> sessionSecret,
-        string? helperExe, System.TimeSpan? timeout = null)
+        ICredentialStore credentials, Func<string, string?> sessionSecret,
+        string? helperExe, TimeSpan? timeout = null)
     {
         var exe = SshCommand.FindSshExe();
         if (exe == null) return new ServerInfoResult(null, "The OpenSSH client is not installed.");
@@ -267,7 +266,7 @@ public static class ServerInfoReader
                 if (prompt == SshCommand.ReadyPrompt) return "";
                 // A yes/no host-key question is refused so this background read can never accept a
                 // new or changed host key.
-                if (prompt.Contains("(yes/no", System.StringComparison.OrdinalIgnoreCase)) return null;
+                if (prompt.Contains("(yes/no", StringComparison.OrdinalIgnoreCase)) return null;
                 return await responder.AnswerAsync(prompt) ?? sessionSecret(prompt);
             },
             helperExe);
@@ -297,14 +296,14 @@ public static class ServerInfoReader
             var stdout = proc.StandardOutput.ReadToEndAsync();
             var stderr = proc.StandardError.ReadToEndAsync();
 
-            using var cts = new System.Threading.CancellationTokenSource(timeout ?? System.TimeSpan.FromSeconds(25));
+            using var cts = new CancellationTokenSource(timeout ?? TimeSpan.FromSeconds(25));
             try { await proc.WaitForExitAsync(cts.Token); }
-            catch (System.OperationCanceledException)
+            catch (OperationCanceledException)
             {
                 // Killing can throw if the process has already exited between the timeout and the
                 // kill; that is ignored, as the result is the same.
                 try { proc.Kill(entireProcessTree: true); }
-                catch (System.Exception ex) when (ex is System.InvalidOperationException or System.ComponentModel.Win32Exception) { }
+                catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { }
                 return new ServerInfoResult(null, "Could not read server details: the server did not answer in time.");
             }
 
@@ -319,7 +318,7 @@ public static class ServerInfoReader
                 : Summarize(await stderr);
             return new ServerInfoResult(null, error);
         }
-        catch (System.Exception ex) when (ex is System.InvalidOperationException
+        catch (Exception ex) when (ex is InvalidOperationException
             or System.ComponentModel.Win32Exception)
         {
             return new ServerInfoResult(null, "Could not start ssh: " + ex.Message);
@@ -341,7 +340,7 @@ public static class ServerInfoReader
         // Warning lines, such as a notice about adding a host key, are skipped, so the reason
         // shown is the real failure.
         var last = stderr.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0
-            && !l.StartsWith("Warning:", System.StringComparison.Ordinal)).LastOrDefault();
+            && !l.StartsWith("Warning:", StringComparison.Ordinal)).LastOrDefault();
         return last is { Length: > 0 } ? "Could not read server details: " + last
             : "Could not read server details.";
     }

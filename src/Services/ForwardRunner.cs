@@ -129,10 +129,10 @@ public sealed class ForwardRunner
 
         // Each launch registers a fresh token. Release unregisters it, so prompts from an older
         // ssh process cannot reach this responder.
-        var token = AskpassServer.Shared.Register(_token, async prompt =>
+        var env = AskpassServer.Shared.Register(_token, async prompt =>
         {
             // Reaching the ready barrier is the signal that the forward came up.
-            if (prompt == "@@torvono-ready")
+            if (prompt == SshCommand.ReadyPrompt)
             {
                 // State only becomes Running when ssh reaches the ready prompt, not when the
                 // process starts.
@@ -158,7 +158,7 @@ public sealed class ForwardRunner
         foreach (var a in args) psi.ArgumentList.Add(a);
         // The token's environment variables are how the helper launched by ssh finds this
         // registration.
-        foreach (var (k, v) in token) psi.Environment[k] = v;
+        foreach (var (k, v) in env) psi.Environment[k] = v;
 
         try
         {

@@ -143,17 +143,17 @@ public sealed class HostRepository
         {
             // Captured BEFORE the new id below reassigns it: the sealed secrets are keyed by the old one.
             var oldId = incoming.Id;
-            string where = incoming.DisplayName;
+            string name = incoming.DisplayName;
             // An RDP host may omit the username. Every other host must pass username validation.
-            string? bad = incoming.Protocol == HostProtocol.Rdp && incoming.Username.Length == 0
+            string? userProblem = incoming.Protocol == HostProtocol.Rdp && incoming.Username.Length == 0
                 ? null
                 : Validation.Username(incoming.Username);
             // The first failing check is reported in this order: hostname, then username, then
             // port.
-            var problem = Validation.Hostname(incoming.Hostname) ?? bad ?? Validation.Port(incoming.Port);
+            var problem = Validation.Hostname(incoming.Hostname) ?? userProblem ?? Validation.Port(incoming.Port);
             if (problem is not null)
             {
-                summary.Invalid.Add($"{where} ({problem})");
+                summary.Invalid.Add($"{name} ({problem})");
                 continue;
             }
             // Two hosts count as the same when hostname, username, port and protocol match
@@ -162,7 +162,7 @@ public sealed class HostRepository
             if (Hosts.Any(h => h.Hostname == incoming.Hostname && h.Username == incoming.Username
                                && h.Port == incoming.Port && h.Protocol == incoming.Protocol))
             {
-                summary.Duplicates.Add(where);
+                summary.Duplicates.Add(name);
                 continue;
             }
 

@@ -21,20 +21,20 @@ public static class HostTransfer
         {
             get
             {
-                var l = new List<string>();
-                l.Add($"Imported {AddedHosts} host{(AddedHosts == 1 ? "" : "s")} and {AddedForwards} port forward{(AddedForwards == 1 ? "" : "s")}.");
-                if (Duplicates.Count > 0) l.Add("Already in Torvono, skipped: " + string.Join(", ", Duplicates));
-                if (Invalid.Count > 0)    l.Add("Could not import: " + string.Join(", ", Invalid));
-                l.AddRange(Warnings);
+                var lines = new List<string>();
+                lines.Add($"Imported {AddedHosts} host{(AddedHosts == 1 ? "" : "s")} and {AddedForwards} port forward{(AddedForwards == 1 ? "" : "s")}.");
+                if (Duplicates.Count > 0) lines.Add("Already in Torvono, skipped: " + string.Join(", ", Duplicates));
+                if (Invalid.Count > 0)    lines.Add("Could not import: " + string.Join(", ", Invalid));
+                lines.AddRange(Warnings);
                 // The missing-password notice shows only when nothing was restored. It does not
                 // say whether the file held secrets.
                 if (RestoredPasswords + RestoredKeys > 0)
-                    l.Add($"Restored {RestoredPasswords} password{(RestoredPasswords == 1 ? "" : "s")} and {RestoredKeys} key file{(RestoredKeys == 1 ? "" : "s")}.");
+                    lines.Add($"Restored {RestoredPasswords} password{(RestoredPasswords == 1 ? "" : "s")} and {RestoredKeys} key file{(RestoredKeys == 1 ? "" : "s")}.");
                 else
-                    l.Add("Passwords are not included. Enter them again on the first connection.");
+                    lines.Add("Passwords are not included. Enter them again on the first connection.");
                 // Blank lines separate the paragraphs. Warnings come after the duplicate and
                 // invalid lists.
-                return string.Join("\n\n", l);
+                return string.Join("\n\n", lines);
             }
         }
     }
@@ -132,19 +132,19 @@ public static class HostTransfer
         if (full.Length == 0) throw new TransferException("This file is not a Torvono host export or a Remote Desktop (.rdp) file.");
 
         // Without a parsable "server port" field, the port defaults to 3389.
-        var port = int.TryParse(fields.GetValueOrDefault("server port"), out var p) ? p : 3389;
+        var port = int.TryParse(fields.GetValueOrDefault("server port"), out var p) ? p : DefaultPort.For(HostProtocol.Rdp);
         // A bracketed IPv6 literal keeps its colons, so only text after ']' can carry a port.
         // "[fe80::1]:3390" gives host "fe80::1" and port 3390.
         var close = full.StartsWith('[') ? full.IndexOf(']') : -1;
         if (close > 0)
         {
-            if (int.TryParse(full[(close + 1)..].TrimStart(':'), out var ip)) port = ip;
+            if (int.TryParse(full[(close + 1)..].TrimStart(':'), out var addressPort)) port = addressPort;
             full = full[1..close];
         }
         else if (full.Count(c => c == ':') == 1)
         {
             var colon = full.IndexOf(':');
-            if (int.TryParse(full[(colon + 1)..], out var ip)) port = ip;
+            if (int.TryParse(full[(colon + 1)..], out var addressPort)) port = addressPort;
             full = full[..colon];
         }
 

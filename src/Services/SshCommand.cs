@@ -14,22 +14,22 @@ public static class SshCommand
     public static string? FindSshExe()
     {
         // Looked up only in System32\OpenSSH; null means the client is not installed there.
-        var exe = System.IO.Path.Combine(System.Environment.SystemDirectory, "OpenSSH", "ssh.exe");
-        return System.IO.File.Exists(exe) ? exe : null;
+        var exe = Path.Combine(Environment.SystemDirectory, "OpenSSH", "ssh.exe");
+        return File.Exists(exe) ? exe : null;
     }
 
     /// <summary>Full path to sftp.exe, for the same reason as <see cref="FindSshExe"/>.</summary>
     public static string? FindSftpExe()
     {
-        var exe = System.IO.Path.Combine(System.Environment.SystemDirectory, "OpenSSH", "sftp.exe");
-        return System.IO.File.Exists(exe) ? exe : null;
+        var exe = Path.Combine(Environment.SystemDirectory, "OpenSSH", "sftp.exe");
+        return File.Exists(exe) ? exe : null;
     }
 
     /// <summary>
     /// Extra <c>-o</c> pairs every ssh run carries, placed ahead of the known-hosts and
     /// authentication options.
     /// </summary>
-    internal static IReadOnlyList<string> ExtraOptions { get; set; } = System.Array.Empty<string>();
+    internal static IReadOnlyList<string> ExtraOptions { get; set; } = Array.Empty<string>();
 
     /// <summary>The per-host options every ssh run shares.</summary>
     private static List<string> BaseOptions(Host host)

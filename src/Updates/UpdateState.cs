@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace Torvono.Updates;
 
 /// <summary>

@@ -85,7 +85,7 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
     private const string VirtualHost = "torvono.local";
 
     // Shared environment: one WebView2 user data folder for the whole app.
-    private static Task<CoreWebView2Environment> Environment_()
+    private static Task<CoreWebView2Environment> SharedEnvironment()
     {
         var folder = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Torvono", "WebView2");
@@ -143,7 +143,7 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
         _initStarted = true;
         try
         {
-            await Web.EnsureCoreWebView2Async(await Environment_());
+            await Web.EnsureCoreWebView2Async(await SharedEnvironment());
             var core = Web.CoreWebView2;
             core.Settings.AreDevToolsEnabled = false;
             core.Settings.AreDefaultContextMenusEnabled = false;
@@ -252,7 +252,7 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
             };
             return dialog.ShowDialogAsync().ContinueWith(
                 t => t.Result == Wpf.Ui.Controls.MessageBoxResult.Primary,
-                System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
+                TaskScheduler.FromCurrentSynchronizationContext());
         }).Task.Unwrap();
     }
 
@@ -295,7 +295,7 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
             // given to ssh is not changed here.
             var keyPath = _host.KeyPath.StartsWith("~")
                 ? "%USERPROFILE%" + _host.KeyPath[1..] : _host.KeyPath;
-            if (!File.Exists(System.Environment.ExpandEnvironmentVariables(keyPath)))
+            if (!File.Exists(Environment.ExpandEnvironmentVariables(keyPath)))
             {
                 SetState(SessionState.Failed, "Private key file not found or unreadable: " + _host.KeyPath);
                 return;
@@ -340,7 +340,7 @@ public partial class TerminalView : WpfControls.UserControl, IDisposable
                     // The helper sends this sentinel once ssh has authenticated; it marks the
                     // switch to Connected, so it must not be passed to the responder as a password
                     // prompt. It is answered with an empty string.
-                    if (prompt != "@@torvono-ready") return responder.AnswerAsync(prompt);
+                    if (prompt != SshCommand.ReadyPrompt) return responder.AnswerAsync(prompt);
                     // Askpass callbacks arrive off the UI thread, so the state change is
                     // marshalled to the dispatcher. OnConnected ignores the call unless the state
                     // is still Connecting.

@@ -69,8 +69,8 @@ public sealed class AskpassResponder
         if (reply is null) return null;
         // Empty replies are never stored, and prompts with no kind are never stored even if
         // Remember is set.
-        if (kind is { } kk && reply.Remember && reply.Value.Length > 0)
-            _store.Set(_host.Id, kk, reply.Value);
+        if (kind is { } kindToStore && reply.Remember && reply.Value.Length > 0)
+            _store.Set(_host.Id, kindToStore, reply.Value);
         return reply.Value;
     }
 }
@@ -213,7 +213,7 @@ public static class AskpassClient
             using var doc = JsonDocument.Parse(line);
             if (!doc.RootElement.GetProperty("ok").GetBoolean()) return 1;
             // Readiness probe: a positive reply is enough, nothing is printed.
-            if (prompt == "@@torvono-ready") return 0;
+            if (prompt == SshCommand.ReadyPrompt) return 0;
             var answer = doc.RootElement.GetProperty("answer").GetString() ?? "";
             using var stdout = Console.OpenStandardOutput();
             // ssh reads the answer up to the newline added here.

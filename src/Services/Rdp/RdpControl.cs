@@ -64,10 +64,9 @@ public static class RdpControl
             object? test = null;
             try
             {
-                var t = Guid.Parse(c);
                 // Passing true makes an unknown CLSID throw instead of returning null, landing in
                 // the catch below.
-                var type = Type.GetTypeFromCLSID(t, true)!;
+                var type = Type.GetTypeFromCLSID(Guid.Parse(c), true)!;
                 test = Activator.CreateInstance(type);
                 // The first candidate that creates is cached and returned; later entries in Clsids
                 // are never tried.
