@@ -143,13 +143,13 @@ public sealed class CommandPanel : UserControl {
         var q = _filter.Text.Trim();
 
         // Matches by case-insensitive substring in name, command, category or note.
-        var groups = q.Length == 0 ? all : all.Where(s =>
+        var matches = q.Length == 0 ? all : all.Where(s =>
             Has(s.Name, q) || Has(s.Command, q) || Has(s.Category, q) || Has(s.Note, q)).ToList();
 
         // Groups by trimmed category, so "Docker" and " Docker " share one group; blank categories
         // sort last as "Uncategorized", the rest alphabetically ignoring case. GroupBy keeps
         // snippets in collection order within a group.
-        foreach (var g in groups.GroupBy(s => s.Category.Trim())
+        foreach (var g in matches.GroupBy(s => s.Category.Trim())
                                 .OrderBy(g => g.Key.Length == 0).ThenBy(g => g.Key, StringComparer.CurrentCultureIgnoreCase)) {
             _list.Children.Add(new TextBlock {
                 Text = g.Key.Length == 0 ? "Uncategorized" : g.Key, FontSize = 12,

@@ -185,11 +185,11 @@ public partial class RdpView : UserControl, IDisposable
         // 100 while the desktop factor carries the host's scale.
         if (_host.RdpScale != 100)
         {
-            var EX = (IMsRdpExtendedSettings)ocx;
+            var extendedSettings = (IMsRdpExtendedSettings)ocx;
             object scale = (uint)_host.RdpScale;
-            Marshal.ThrowExceptionForHR(EX.put_Property("DesktopScaleFactor", ref scale));
+            Marshal.ThrowExceptionForHR(extendedSettings.put_Property("DesktopScaleFactor", ref scale));
             object device = 100u;
-            Marshal.ThrowExceptionForHR(EX.put_Property("DeviceScaleFactor", ref device));
+            Marshal.ThrowExceptionForHR(extendedSettings.put_Property("DeviceScaleFactor", ref device));
         }
 
         IsActive = true;

@@ -20,7 +20,6 @@ public sealed class SegmentedControl : Border
     private readonly UniformGrid _grid = new() { Rows = 1 };
     private readonly List<ToggleButton> _buttons = [];
     private int _selected = -1;
-    private bool _updating;
 
     public SegmentedControl()
     {
@@ -93,7 +92,7 @@ public sealed class SegmentedControl : Border
         {
             // Out-of-range values are ignored rather than thrown, and the selection never goes
             // back to -1 once set.
-            if (_updating || value < 0 || value >= _buttons.Count)
+            if (value < 0 || value >= _buttons.Count)
                 return;
 
             var changed = value != _selected;

@@ -158,7 +158,7 @@ public partial class ServerInfoPanel : UserControl
     /// offline host cannot work), then rows.
     /// </summary>
     private void Section(string title, bool withRefresh, params (string Label, string Value)[] rows)
-        => Section(title, rows.Where(r => r.Value.Length > 0).Select(r => (UIElement)Row(r.Label, r.Value)).ToList(), withRefresh);
+        => Section(title, rows.Where(r => r.Value.Length > 0).Select(r => Row(r.Label, r.Value)).ToList(), withRefresh);
 
     private void Section(string title, List<UIElement> rows, bool withRefresh = false)
     {

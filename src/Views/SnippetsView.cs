@@ -43,7 +43,7 @@ public sealed class SnippetsView : UserControl
     /// Null means every category; a chip passes its raw category key here, not its display title,
     /// and the value survives switching modes.
     /// </summary>
-    private string _libCategory;
+    private string? _libCategory;
     /// <summary>
     /// Set while RefreshCategories swaps the category box's items, so the SelectionChanged events
     /// that swap raises do not rebuild the list against a half-updated selection.
@@ -245,20 +245,19 @@ public sealed class SnippetsView : UserControl
             Content = _mineList,
             Padding = new Thickness(24, 0, 24, 16)
         };
-        var mc = _mineContent;
-        mc.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        mc.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-        mc.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-        mc.Children.Add(toolbar);
+        _mineContent.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        _mineContent.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        _mineContent.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        _mineContent.Children.Add(toolbar);
         var mineDivider = Divider();
         Grid.SetRow(mineDivider, 1);
-        mc.Children.Add(mineDivider);
+        _mineContent.Children.Add(mineDivider);
         Grid.SetRow(mineScroll, 2);
-        mc.Children.Add(mineScroll);
+        _mineContent.Children.Add(mineScroll);
         // The scroller and the no-match message share row 2 and overlap; only the message's
         // visibility is toggled, so it draws over the emptied list.
         Grid.SetRow(_mineNoMatch, 2);
-        mc.Children.Add(_mineNoMatch);
+        _mineContent.Children.Add(_mineNoMatch);
         _mine.Children.Add(_mineContent);
         _mine.Children.Add(_mineEmpty);
     }
@@ -419,7 +418,7 @@ public sealed class SnippetsView : UserControl
     /// never offered as targets.
     /// </summary>
     private List<(string Label, TerminalView View)> ConnectedShells() =>
-        _targets.Terminals.Where(t => t.Item2.State == SessionState.Connected && t.Item2.Kind == SessionKind.Shell).ToList();
+        _targets.Terminals.Where(t => t.View.State == SessionState.Connected && t.View.Kind == SessionKind.Shell).ToList();
 
     /// <summary>
     /// A null argument opens the editor for a new command. Nothing is saved when the dialog is
@@ -528,7 +527,7 @@ public sealed class SnippetsView : UserControl
         }
     }
 
-    private void Chip(string title, string glyph, string category)
+    private void Chip(string title, string glyph, string? category)
     {
         // The "All" chip passes null, so it is selected exactly when no category filter is set.
         var selected = _libCategory == category;

@@ -1,13 +1,3 @@
-using System.Windows.Controls;
-using System.Windows.Interop;
-using System.Windows.Threading;
-using Torvono;
-using Torvono.Models;
-using Torvono.Services;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.Wpf;
-using WinForms = System.Windows.Forms;
-
 namespace Torvono.Views;
 
 /// <summary>Terminals that can be listed and brought to the front.</summary>
