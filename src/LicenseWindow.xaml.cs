@@ -27,7 +27,7 @@ public partial class LicenseWindow
             ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         // Changed may be raised off the UI thread, so Fill is marshalled through the Dispatcher
         // before it touches controls.
-        license.Changed += () => Dispatcher.BeginInvoke(new Action(Fill));
+        license.Changed += () => Dispatcher.BeginInvoke(Fill);
         Fill();
     }
 
@@ -97,26 +97,26 @@ public partial class LicenseWindow
     {
         // The new row index equals the current row count, so each call appends below the last one:
         // label in column 0, value in column 1.
-        var r = Details.RowDefinitions.Count;
+        var row = Details.RowDefinitions.Count;
         Details.RowDefinitions.Add(
             new System.Windows.Controls.RowDefinition { Height = System.Windows.GridLength.Auto });
-        var l = new TextBlock
+        var labelText = new TextBlock
         {
             Text = label,
             Appearance = TextColor.Secondary,
             Margin = new System.Windows.Thickness(0, 0, 0, 6),
         };
-        var v = new TextBlock
+        var valueText = new TextBlock
         {
             Text = value,
             TextWrapping = System.Windows.TextWrapping.Wrap,
             Margin = new System.Windows.Thickness(0, 0, 0, 6),
         };
-        System.Windows.Controls.Grid.SetRow(l, r);
-        System.Windows.Controls.Grid.SetRow(v, r);
-        System.Windows.Controls.Grid.SetColumn(v, 1);
-        Details.Children.Add(l);
-        Details.Children.Add(v);
+        System.Windows.Controls.Grid.SetRow(labelText, row);
+        System.Windows.Controls.Grid.SetRow(valueText, row);
+        System.Windows.Controls.Grid.SetColumn(valueText, 1);
+        Details.Children.Add(labelText);
+        Details.Children.Add(valueText);
     }
 
     private async void Deactivate_Click(object sender, System.Windows.RoutedEventArgs e)

@@ -10,12 +10,11 @@ using Torvono.Services.Askpass;
 using Torvono.Updates;
 using Torvono.Views;
 using Wpf.Ui.Controls;
-using AppWindow = Wpf.Ui.Controls.FluentWindow;
 
 namespace Torvono;
 
 /// <summary>Main shell: session tabs with "Hosts" pinned in front.</summary>
-public partial class MainWindow : AppWindow, ITerminalTargets
+public partial class MainWindow : FluentWindow, ITerminalTargets
 {
     readonly HostRepository _repo;
     readonly ICredentialStore _credentials;
@@ -133,8 +132,7 @@ public partial class MainWindow : AppWindow, ITerminalTargets
         // Leaving the licence gate lands the keyboard in the open terminal.
         if (allowed && Pages.Visibility == Visibility.Visible
             && TabStrip.SelectedItem is SessionTab { Page: TerminalView terminal })
-            Dispatcher.BeginInvoke(
-                new Action(terminal.FocusTerminal), DispatcherPriority.Input);
+            Dispatcher.BeginInvoke(() => terminal.FocusTerminal(), DispatcherPriority.Input);
     }
 
     /// <summary>Opens the screen for entering or removing a licence.</summary>
@@ -603,12 +601,12 @@ public partial class MainWindow : AppWindow, ITerminalTargets
             OpenRdp(host, saved);
             return;
         }
-        var password = PasswordPromptWindow.ForRdp(host);
-        password.Owner = this;
+        var prompt = PasswordPromptWindow.ForRdp(host);
+        prompt.Owner = this;
         // A cancelled dialog or a null value ends the connect attempt without opening a tab.
-        if (password.ShowDialog() != true || password.Value is not { } pw) return;
+        if (prompt.ShowDialog() != true || prompt.Value is not { } pw) return;
         // An empty password is used for this session but never stored.
-        if (password.Remember && pw.Length > 0)
+        if (prompt.Remember && pw.Length > 0)
             _credentials.Set(host.Id, CredentialKind.Password, pw);
         OpenRdp(host, pw);
     }

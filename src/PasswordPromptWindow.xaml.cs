@@ -17,19 +17,19 @@ public partial class PasswordPromptWindow
     /// </summary>
     private readonly bool _secret;
 
-    public PasswordPromptWindow(string heading, string detail, string hint, bool password,
+    public PasswordPromptWindow(string heading, string detail, string hint, bool secret,
         string? rememberLabel = null, string okText = "Connect", string placeholder = "Password")
     {
         InitializeComponent();
-        _secret = password;
+        _secret = secret;
         Heading.Text = heading;
         Detail.Text = detail;
         Hint.Text = hint;
         OkButton.Content = okText;
         SecretBox.PlaceholderText = placeholder;
         PlainBox.PlaceholderText = placeholder;
-        SecretBox.Visibility = password ? Visibility.Visible : Visibility.Collapsed;
-        PlainBox.Visibility = password ? Visibility.Collapsed : Visibility.Visible;
+        SecretBox.Visibility = secret ? Visibility.Visible : Visibility.Collapsed;
+        PlainBox.Visibility = secret ? Visibility.Collapsed : Visibility.Visible;
 
         if (rememberLabel != null)
         {
@@ -41,7 +41,7 @@ public partial class PasswordPromptWindow
         // shown.
         Loaded += (_, _) =>
         {
-            if (password) SecretBox.Focus();
+            if (secret) SecretBox.Focus();
             else PlainBox.Focus();
         };
     }

@@ -54,10 +54,7 @@ public partial class SnippetEditorWindow
             menu.Items.Add(item);
         }
         
-        menu.Items.Add(new Separator
-        {
-            
-        });
+        menu.Items.Add(new Separator());
         
         var empty = new MenuItem { Header = "No category" };
         empty.Click += (_, _) => CategoryBox.Text = "";

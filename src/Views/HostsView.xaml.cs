@@ -308,20 +308,20 @@ public partial class HostsView : UserControl
     {
         var dlg = new PasswordPromptWindow(retry ? "Wrong passphrase" : "Passphrase for " + fileName,
             retry ? "Try again." : "This export is encrypted. Enter the passphrase that was chosen when it was exported.",
-            "", password: true) { Owner = Owner };
+            "", secret: true) { Owner = Owner };
         return dlg.ShowDialog() == true ? dlg.Value : null;
     }
 
     /// <summary>Asks for a passphrase and its confirmation; null when the export is cancelled.</summary>
     string? ChooseExportPassphrase()
     {
-        var first = InputHost("Choose a passphrase for this export",
+        var first = AskSecret("Choose a passphrase for this export",
             "It protects the saved passwords and keys in the file. You need it to import the file, and it cannot be recovered.");
         if (first == null) return null;
         // Passphrases shorter than 8 characters are refused here, and the export is abandoned
         // rather than asked again.
         if (first.Length < 8) { Dialogs.Info("Passphrase too short", "Use at least 8 characters."); return null; }
-        var second = InputHost("Repeat the passphrase", "Type the same passphrase again.");
+        var second = AskSecret("Repeat the passphrase", "Type the same passphrase again.");
         if (second == null) return null;
         if (first != second) { Dialogs.Info("Passphrases do not match", "The file was not exported."); return null; }
         return first;
@@ -437,15 +437,14 @@ public partial class HostsView : UserControl
 
     void OnEditorSaved(Host host, bool connect, bool wasNew)
     {
-        var stored = host;
         // The editor doesn't show what a connection records, and one may have since it opened.
         if (!wasNew && _repo.FindHost(host.Id) is { } current)
-            (stored.LastConnectedAt, stored.OsID, stored.OsVersion) = (current.LastConnectedAt, current.OsID, current.OsVersion);
-        if (wasNew) _repo.Add(stored); else _repo.Update(stored);
+            (host.LastConnectedAt, host.OsID, host.OsVersion) = (current.LastConnectedAt, current.OsID, current.OsVersion);
+        if (wasNew) _repo.Add(host); else _repo.Update(host);
         UpdateFilterButtons();
         // The host is looked up again by Id after Add or Update, and that stored instance is the
         // one selected and connected.
-        var item = _repo.FindHost(stored.Id);
+        var item = _repo.FindHost(host.Id);
         _suppressSelection = true;
         HostList.SelectedItem = item;
         _suppressSelection = false;
@@ -544,9 +543,9 @@ public partial class HostsView : UserControl
 
     #endregion
 
-    string? InputHost(string heading, string detail)
+    string? AskSecret(string heading, string detail)
     {
-        var dlg = new PasswordPromptWindow(heading, detail, "", password: true) { Owner = Owner };
+        var dlg = new PasswordPromptWindow(heading, detail, "", secret: true) { Owner = Owner };
         return dlg.ShowDialog() == true ? dlg.Value : null;
     }
 }

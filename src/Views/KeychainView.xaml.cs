@@ -21,7 +21,7 @@ public partial class KeychainView : UserControl
         public string Glyph => Kind == CredentialKind.Passphrase ? "\uE8D7" : "\uE72E";
         public string Name => Host.DisplayName;
 
-        /// <summary>Human readable: "Password · usuario@host.example.com". Never the secret itself.</summary>
+        /// <summary>Human readable: "Password · user@host.example.com". Never the secret itself.</summary>
         public string Detail => $"{KindTitle} · {Host.Username}@{Host.Hostname}";
 
         /// <summary>
@@ -69,7 +69,7 @@ public partial class KeychainView : UserControl
         EmptyHost.Visibility = items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    // ---------------------------------------------------------------- Acciones
+    // ---------------------------------------------------------------- Actions
 
     private async void Remove_Click(object sender, RoutedEventArgs e)
     {

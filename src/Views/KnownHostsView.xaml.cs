@@ -34,7 +34,7 @@ public partial class KnownHostsView : UserControl
         EmptyHost.Visibility = items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    // ---------------------------------------------------------------- Acciones
+    // ---------------------------------------------------------------- Actions
 
     private void Refresh_Click(object sender, RoutedEventArgs e) => Refresh();
 

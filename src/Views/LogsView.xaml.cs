@@ -77,7 +77,7 @@ public partial class LogsView : UserControl
         var sb = new StringBuilder();
         // Copies only the entries that pass the filter, in the view's newest-first order, one
         // tab-separated line each.
-        foreach (LogEntry entry in _view.Cast<LogEntry>())
+        foreach (var entry in _view.Cast<LogEntry>())
             sb.AppendLine($"{entry.When}\t{entry.Level.ToString().ToUpperInvariant()}\t{entry.Host}\t{entry.Message}");
         // A busy clipboard is ignored, and nothing is copied.
         try { Clipboard.SetText(sb.ToString()); } catch (System.Runtime.InteropServices.COMException) { }
